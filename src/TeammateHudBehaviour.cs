@@ -516,10 +516,10 @@ namespace TeammateHUD
                 PlayerAmmoStorage store = bp != null ? bp.AmmoStorage : null;
                 // Only the tool slot gets its item data. That lets SetAmmo show BIO, infinite or
                 // blank for that slot instead of a percentage.
-                GameData.ItemDataBlock catDb = GetGearDataBlock(bp, InventorySlot.GearClass);
+                GameData.ItemDataBlock toolDb = GetGearDataBlock(bp, InventorySlot.GearClass);
                 SetAmmo(store, InventorySlot.GearStandard, r.ammoStd, null);
                 SetAmmo(store, InventorySlot.GearSpecial, r.ammoSpl, null);
-                SetAmmo(store, InventorySlot.GearClass, r.ammoCls, catDb);
+                SetAmmo(store, InventorySlot.GearClass, r.ammoCls, toolDb);
                 SetResource(r, pa);
             }
         }
@@ -764,8 +764,8 @@ namespace TeammateHUD
                 // The fill is multiplied by 5, rounded, and clamped to 1 through 6. A fill of 0.6
                 // shows 3, and 0.05 rounds to 0, which is raised to 1 so any non-empty pack shows
                 // at least 1.
-                int eighths = Mathf.Clamp(Mathf.RoundToInt(rel * 5f), 1, 6);
-                r.res.text = best + " " + eighths;
+                int level = Mathf.Clamp(Mathf.RoundToInt(rel * 5f), 1, 6);
+                r.res.text = best + " " + level;
                 r.res.color = bestCol;
             }
             catch { }
